@@ -1,0 +1,38 @@
+using System;
+using Android.Content;
+using Android.Content.Res;
+using Android.Graphics;
+using Android.Net;
+using Android.Runtime;
+using Android.Views;
+using Android.Webkit;
+using Android.Widget;
+using AlarmDevice;
+using Java.Interop;
+using Java.Lang;
+using Org.Json;
+
+namespace AlarmPTZ
+{
+    public class MyJavascriptCredentialsInterface : Java.Lang.Object, IRunnable
+    {
+
+        MainActivity UIactivity;
+        MelsadexWebView ActivityWebclient;
+        public MyJavascriptCredentialsInterface(MainActivity activity, MelsadexWebView webclient)
+        {
+            UIactivity = activity;
+            ActivityWebclient = webclient;
+        }
+
+        public void Run()
+        {
+            UIactivity.RunOnUiThread(() =>
+            {
+                ActivityWebclient.Authorize(UIactivity);
+            });
+        }
+    }
+
+
+}
