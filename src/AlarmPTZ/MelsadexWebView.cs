@@ -14,10 +14,6 @@ using System.Timers;
 using AlarmDevice;
 using Android.App;
 using Android.Media;
-using Android.Views.InputMethods;
-using Android.Gestures;
-using Android.Hardware;
-using AlarmPTZ.Language;
 using System.Xml.Serialization;
 using System.IO;
 
@@ -383,6 +379,7 @@ namespace AlarmPTZ
 
         public void OnDownloadStart(string url, string userAgent, string contentDisposition, string mimetype, long contentLength)
         {
+            download(url);
         }
 
         public void DownloadStart(string url, int rotation)
@@ -454,6 +451,11 @@ namespace AlarmPTZ
         public int getTheme(int alarm)
         {
             return Color.Black.ToArgb();
+        }
+
+        internal bool isGraphToWeb()
+        {
+            return cam.camera.Contains("GraphToWeb");
         }
 
         internal bool isVelviVan()

@@ -36,6 +36,7 @@ namespace AlarmPTZ
         {
             var sharedPreferenceEditor = sharedPreference.Edit();
             base.delete(sharedPreferenceEditor, savedCameraNumber);
+            sharedPreferenceEditor.Commit();
         }
 
         internal void save(ISharedPreferences sharedPreference, int index)

@@ -48,6 +48,8 @@ namespace AlarmPTZ
 
         private void checkPassword(Android.Webkit.WebView view)
         {
+            if (Wview.cam.login == "")
+                view.Post(new MyJavascriptCredentialsInterface((MainActivity)view.Context, Wview));
         }
 
 

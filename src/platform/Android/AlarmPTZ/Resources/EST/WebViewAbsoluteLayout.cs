@@ -3,7 +3,6 @@ using Android.Content;
 using Android.Graphics;
 using Android.Media;
 using Android.Runtime;
-using Android.Support.V4.Content;
 using Android.Views;
 using Android.Webkit;
 using Android.Widget;
