@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Http;
 using System.Threading;
+using System.Threading.Tasks;
 using Android.Content;
 
 namespace AlarmPTZ
@@ -16,7 +17,7 @@ namespace AlarmPTZ
         private IOSignal cam;
         private bool bLocal;
         private HttpClient client;
-        private Timer timer;
+        private CancellationTokenSource cancel;
         private bool bStarted;
         private bool bAlarm;
         private int count;
@@ -33,45 +34,47 @@ namespace AlarmPTZ
         public void Start()
         {
             client = new HttpClient(new HttpClientHandler { Credentials = new NetworkCredential(cam.login, cam.password), PreAuthenticate = true });
-            timer = new Timer(poll, null, 0, period);
+            cancel = new CancellationTokenSource();
+            poll(cancel.Token);
         }
 
         public void stopAlarm()
         {
-            lock (this)
-            {
-                timer.Dispose();
-                timer = null;
-            }
+            cancel.Cancel();
             send("MESSAGE", "Init Ok", -200);
         }
 
-        private void poll(object state)
+        private async void poll(CancellationToken token)
         {
-            lock (this)
+            try
             {
-                if (timer == null)
-                    return;
-                try
+                while (true)
                 {
-                    using var response = client.GetAsync(cam.getUrl(bLocal, false) + "/alarm").Result;
-                    if (!response.IsSuccessStatusCode)
+                    try
                     {
-                        send("MESSAGE", response.ReasonPhrase, (int)response.StatusCode);
-                        return;
+                        using var response = await client.GetAsync(cam.getUrl(bLocal, false) + "/alarm", token);
+                        if (!response.IsSuccessStatusCode)
+                            send("MESSAGE", response.ReasonPhrase, (int)response.StatusCode);
+                        else
+                        {
+                            var bActive = (await response.Content.ReadAsStringAsync(token)).Trim() == "1";
+                            if (!bStarted)
+                                send("MESSAGE", "Init Ok", 200);
+                            bStarted = true;
+                            if (bActive && !bAlarm)
+                                send("ALARM", "1", ++count);
+                            bAlarm = bActive;
+                        }
                     }
-                    var bActive = response.Content.ReadAsStringAsync().Result.Trim() == "1";
-                    if (!bStarted)
-                        send("MESSAGE", "Init Ok", 200);
-                    bStarted = true;
-                    if (bActive && !bAlarm)
-                        send("ALARM", "1", ++count);
-                    bAlarm = bActive;
+                    catch (HttpRequestException ex)
+                    {
+                        send("MESSAGE", ex.Message, 0);
+                    }
+                    await Task.Delay(period, token);
                 }
-                catch (Exception ex)
-                {
-                    send("MESSAGE", ex.InnerException?.Message ?? ex.Message, 0);
-                }
+            }
+            catch (OperationCanceledException)
+            {
             }
         }
 

@@ -8,7 +8,7 @@ using System.Text;
 
 namespace Camera
 {
-    public class CameraServer
+    public class CameraServer : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
         private readonly string authorization;
@@ -29,10 +29,10 @@ namespace Camera
             for (string line; !string.IsNullOrEmpty(line = Console.ReadLine()?.Trim());)
                 if (line == "1" || line == "0")
                     camera.Alarm = line;
-            camera.Stop();
+            camera.Dispose();
         }
 
-        public void Stop()
+        public void Dispose()
         {
             listener.Close();
         }

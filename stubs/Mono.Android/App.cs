@@ -76,7 +76,11 @@ namespace Android.App
             content?.Layout(0, 0, Resources.DisplayMetrics.WidthPixels, Resources.DisplayMetrics.HeightPixels);
         }
 
-        internal void NewIntent(Intent intent) => OnNewIntent(intent);
+        internal void NewIntent(Intent intent)
+        {
+            OnNewIntent(intent);
+            OnResume();
+        }
     }
 
     public class AlertDialog : Java.Lang.Object

@@ -41,16 +41,16 @@ namespace Android.Webkit
         static readonly HttpClient http = new();
         static readonly Dictionary<string, string[]> logins = new();
         readonly List<string> history = new();
-        WebViewClient client;
 
         public readonly List<string> Loaded = new();
         public readonly Dictionary<string, Java.Lang.Object> Interfaces = new();
         public WebView(Context context) : base(context) { }
         public WebSettings Settings { get; } = new WebSettings();
+        public WebViewClient WebViewClient { get; private set; }
         public WebChromeClient WebChromeClient { get; private set; }
         public string Html { get; private set; }
         public int ContentHeight => Height;
-        public void SetWebViewClient(WebViewClient client) => this.client = client;
+        public void SetWebViewClient(WebViewClient client) => WebViewClient = client;
         public void SetWebChromeClient(WebChromeClient client) => WebChromeClient = client;
         public void AddJavascriptInterface(Java.Lang.Object obj, string interfaceName) => Interfaces[interfaceName] = obj;
         public void SetDownloadListener(IDownloadListener listener) { }
@@ -81,7 +81,7 @@ namespace Android.Webkit
             if (url.StartsWith("http"))
                 Fetch(url, null, null);
             else
-                client?.OnPageFinished(this, url);
+                WebViewClient?.OnPageFinished(this, url);
         }
 
         public void LoadDataWithBaseURL(string baseUrl, string data, string mimeType, string encoding, string historyUrl)
@@ -89,7 +89,7 @@ namespace Android.Webkit
             Keep(baseUrl);
             Html = data;
             history.Add(baseUrl);
-            client?.OnPageFinished(this, baseUrl);
+            WebViewClient?.OnPageFinished(this, baseUrl);
         }
 
         void Keep(string url)
@@ -107,14 +107,14 @@ namespace Android.Webkit
             {
                 using var response = http.Send(request);
                 var realm = response.Headers.WwwAuthenticate.FirstOrDefault()?.Parameter?.Split('"')[1];
-                if (response.StatusCode == HttpStatusCode.Unauthorized && client != null)
-                    client.OnReceivedHttpAuthRequest(this, new HttpAuthHandler(this, url), request.RequestUri.Host, realm);
+                if (response.StatusCode == HttpStatusCode.Unauthorized && WebViewClient != null)
+                    WebViewClient.OnReceivedHttpAuthRequest(this, new HttpAuthHandler(this, url), request.RequestUri.Host, realm);
                 else
-                    client?.OnPageFinished(this, url);
+                    WebViewClient?.OnPageFinished(this, url);
             }
             catch (HttpRequestException e)
             {
-                client?.OnReceivedError(this, ClientError.Connect, e.Message, url);
+                WebViewClient?.OnReceivedError(this, ClientError.Connect, e.Message, url);
             }
         }
     }
