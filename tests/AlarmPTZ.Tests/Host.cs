@@ -19,9 +19,9 @@ namespace AlarmPTZ.Tests
         public static Application NewApp() => new Application(Directory.CreateTempSubdirectory("alarmptz").FullName);
 
         // a camera's settings as the README writes them; its world address is world.example
-        public static string Cam(int nb, string name, string local = "cam.lan", string ssid = "home", string login = "root", string more = "") =>
+        public static string Cam(int nb, string name, string local = "cam.lan", string ssid = "home", string login = "root", string password = "admin", string more = "") =>
             $"<string name='name{nb}'>{name}</string><string name='localIP{nb}'>{local}</string><string name='worldIP{nb}'>world.example</string>" +
-            $"<string name='ssid{nb}'>{ssid}</string><string name='login{nb}'>{login}</string><string name='password{nb}'>admin</string>" +
+            $"<string name='ssid{nb}'>{ssid}</string><string name='login{nb}'>{login}</string><string name='password{nb}'>{password}</string>" +
             $"<boolean name='useConfig{nb}' value='true' />{more}";
 
         public static MainActivity Start(params string[] cameras)
@@ -42,13 +42,13 @@ namespace AlarmPTZ.Tests
 
         public static MyJavascriptRefreshInterface Page(this MelsadexWebView view) => (MyJavascriptRefreshInterface)view.Interfaces["AndroidRefresh"];
 
-        public static CameraServer Camera(out int port, string password = "admin")
+        public static CameraServer Camera(out int port, string login = "root", string password = "admin")
         {
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            return new CameraServer(port, "root", password);
+            return new CameraServer(port, login, password);
         }
 
         // The last URL the view was sent that starts so, waiting up to 5 s for it.
