@@ -197,7 +197,6 @@ namespace Android.Content
         public void Put(string key, string value) => Values[key] = value;
         public void Put(string key, int value) => Values[key] = value;
         public void Clear() => Values.Clear();
-        public string GetAsString(string key) => Values.GetValueOrDefault(key)?.ToString();
     }
 
     // The media store: rows that the media scanner adds, by their content:// uri.

@@ -204,9 +204,6 @@ namespace Android.Views
         public float GetX(int pointerIndex) => pointers[pointerIndex].X;
         public float GetY(int pointerIndex) => pointers[pointerIndex].Y;
 
-        public static MotionEvent Obtain(long downTime, long eventTime, MotionEventActions action, float x, float y, MetaKeyStates metaState) =>
-            Obtain(downTime, eventTime, action, 1, null, new[] { new PointerCoords { X = x, Y = y } }, metaState, 1, 1, 0, Edge.None, InputSourceType.Touchscreen, MotionEventFlags.None);
-
         public static MotionEvent Obtain(long downTime, long eventTime, MotionEventActions action, int pointerCount, int[] pointerIds, PointerCoords[] pointerCoords,
             MetaKeyStates metaState, float xPrecision, float yPrecision, int deviceId, Edge edgeFlags, InputSourceType source, MotionEventFlags flags) =>
             new MotionEvent { Action = action, EventTime = eventTime, pointers = pointerCoords.Take(pointerCount).ToArray() };

@@ -47,11 +47,10 @@ namespace Android.Webkit
         public WebView(Context context) : base(context) { }
         public WebSettings Settings { get; } = new WebSettings();
         public WebViewClient WebViewClient { get; private set; }
-        public WebChromeClient WebChromeClient { get; private set; }
         public string Html { get; private set; }
         public int ContentHeight => Height;
         public void SetWebViewClient(WebViewClient client) => WebViewClient = client;
-        public void SetWebChromeClient(WebChromeClient client) => WebChromeClient = client;
+        public void SetWebChromeClient(WebChromeClient client) { }
         public void AddJavascriptInterface(Java.Lang.Object obj, string interfaceName) => Interfaces[interfaceName] = obj;
         public void SetDownloadListener(IDownloadListener listener) { }
         public void SetInitialScale(int scaleInPercent) { }
@@ -205,12 +204,10 @@ namespace Android.Webkit
     {
         public WebResourceResponse(string mimeType, string encoding, int statusCode, string reasonPhrase, IDictionary<string, string> responseHeaders, Stream data)
         {
-            MimeType = mimeType;
             StatusCode = statusCode;
             ResponseHeaders = responseHeaders;
         }
 
-        public string MimeType { get; }
         public int StatusCode { get; }
         public IDictionary<string, string> ResponseHeaders { get; }
     }

@@ -108,6 +108,8 @@ namespace AlarmPTZ.Tests
             Assert.Equal(300, main.View(0).LayoutParameters.Height);
             page.Refresh();
             Assert.Equal(2, main.View(0).Loaded.Count(u => u == "http://cam.lan/Door"));
+            main.View(0).OnDownloadStart("http://cam.lan/snapshot.jpg", "", "", "image/jpeg", 0);
+            Assert.Equal("javascript:download()", main.View(0).Loaded.Last());
         }
 
         [Theory]
