@@ -58,6 +58,7 @@ namespace Android.Webkit
         public void FreeMemory() { }
         public void ClearCache(bool includeDiskFiles) { }
         public void StopLoading() { }
+        public override bool OnTouchEvent(Android.Views.MotionEvent e) => true;
         public bool CanGoBack() => history.Count > 1;
         public void GoBack() => history.RemoveAt(history.Count - 1);
 
