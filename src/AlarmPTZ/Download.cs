@@ -116,7 +116,7 @@ namespace AlarmPTZ
                     using (Stream data = response?.GetResponseStream())
                     {
                         var text = $"Download failed {(io != null ? io.name : filename)}:" + DateTime.Now.ToString("hh:mm:ss") + ex.Message;
-                        io.errorReport(text, 0);
+                        io?.errorReport(text, 0);
                     }
                     webClient.Dispose();
                 }
@@ -157,7 +157,7 @@ namespace AlarmPTZ
                     var roatation = cursor.GetInt(orientationIndex);
                     cursor.Close();
 
-                    MediaScannerClient scanner = new MediaScannerClient(context, dataFile, io.uuid, description, theme);
+                    MediaScannerClient scanner = new MediaScannerClient(context, dataFile, io?.uuid, description, theme);
 
                     scanner.Scanfile();
 
@@ -209,7 +209,7 @@ namespace AlarmPTZ
             if (e.Cancelled)
             {
                 var message = $"{ io?.name ?? filename} cancelled";
-                io.errorReport(message, 0);
+                io?.errorReport(message, 0);
                 Log.Info("Download File Candelled", "" + filename);
             }
             else if (e.Error != null)
@@ -217,11 +217,11 @@ namespace AlarmPTZ
                 var message = $"{ io?.name ?? filename} error: ";
                 if (e.Error.InnerException != null)
                 {
-                    io.errorReport(message + e.Error.InnerException.Message, 0);
+                    io?.errorReport(message + e.Error.InnerException.Message, 0);
                 }
                 else
                 {
-                    io.errorReport(message + e.Error.Message, 0);
+                    io?.errorReport(message + e.Error.Message, 0);
                 }
                 Log.Info("Download File", e.Error.ToString());
             }
@@ -241,7 +241,7 @@ namespace AlarmPTZ
                 var description = io?.getDescription(alarm, true) ?? "profilMedia";
                 var theme = io?.getTheme(alarm) ?? Color.Black.ToArgb();
                 if (!SetExifAttribute(imageFile, rotation, tagmake, description, theme))
-                    io.errorReport($"{tagmake} not a JPEG", 0);
+                    io?.errorReport($"{tagmake} not a JPEG", 0);
             }
             catch
             {
@@ -264,9 +264,9 @@ namespace AlarmPTZ
             var description = io?.getDescription(alarm, true) ?? "profilMedia";
             var theme = io?.getTheme(alarm) ?? Color.Black.ToArgb();
             if (!SetExifAttribute(imageFile, rotation, tagmake, description, theme))
-                io.errorReport($"{tagmake} not a JPEG", 0);
+                io?.errorReport($"{tagmake} not a JPEG", 0);
 
-            MediaScannerClient scanner = new MediaScannerClient(context, filepath, io.uuid, description, theme);
+            MediaScannerClient scanner = new MediaScannerClient(context, filepath, io?.uuid, description, theme);
             scanner.Scanfile();
         }
 

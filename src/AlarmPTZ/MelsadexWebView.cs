@@ -245,7 +245,7 @@ namespace AlarmPTZ
             }
             else
             {
-                bAlarmState = true;
+                bAlarmState = bAlarm;
                 bAlarmCount = count;
             }
 

@@ -66,7 +66,7 @@ namespace AlarmPTZ
                             bAlarm = bActive;
                         }
                     }
-                    catch (HttpRequestException ex)
+                    catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException && !token.IsCancellationRequested)
                     {
                         send("MESSAGE", ex.Message, 0);
                     }

@@ -99,6 +99,14 @@ namespace Android.App
         public Button GetButton(int whichButton) => buttons.GetValueOrDefault(whichButton);
         public T FindViewById<T>(int id) where T : View => view?.FindViewById<T>(id);
         public void Dismiss() => Application.Dialogs.Remove(this);
+        public event EventHandler CancelEvent;
+
+        // the back key or a touch outside the dialog
+        public void Cancel()
+        {
+            Dismiss();
+            CancelEvent?.Invoke(this, EventArgs.Empty);
+        }
 
         public void Show()
         {

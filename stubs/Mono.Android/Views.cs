@@ -255,11 +255,13 @@ namespace Android.Views
         }
     }
 
-    // Two pointers moving apart or together: the scale factor is their distance over the one before.
+    // Two pointers moving apart or together: the scale factor is their distance over the one before;
+    // a scale begins when the second pointer comes down and ends when it goes up.
     public class ScaleGestureDetector : Java.Lang.Object
     {
         readonly IOnScaleGestureListener listener;
         float span;
+        bool inProgress;
 
         public ScaleGestureDetector(Context context, IOnScaleGestureListener listener) => this.listener = listener;
         public float ScaleFactor { get; private set; } = 1;
@@ -268,12 +270,17 @@ namespace Android.Views
         {
             if (ev.PointerCount < 2)
             {
+                if (inProgress)
+                    listener.OnScaleEnd(this);
                 span = 0;
+                inProgress = false;
                 return false;
             }
             float current = MathF.Sqrt(MathF.Pow(ev.GetX(0) - ev.GetX(1), 2) + MathF.Pow(ev.GetY(0) - ev.GetY(1), 2));
             bool handled = false;
-            if (span > 0)
+            if (span == 0)
+                inProgress = listener.OnScaleBegin(this);
+            else if (inProgress)
             {
                 ScaleFactor = current / span;
                 handled = listener.OnScale(this);
@@ -285,6 +292,8 @@ namespace Android.Views
         public interface IOnScaleGestureListener
         {
             bool OnScale(ScaleGestureDetector detector);
+            bool OnScaleBegin(ScaleGestureDetector detector);
+            void OnScaleEnd(ScaleGestureDetector detector);
         }
     }
 

@@ -50,7 +50,8 @@ namespace Android.Webkit
         public string Html { get; private set; }
         public int ContentHeight => Height;
         public void SetWebViewClient(WebViewClient client) => WebViewClient = client;
-        public void SetWebChromeClient(WebChromeClient client) { }
+        public WebChromeClient WebChromeClient { get; private set; }
+        public void SetWebChromeClient(WebChromeClient client) => WebChromeClient = client;
         public void AddJavascriptInterface(Java.Lang.Object obj, string interfaceName) => Interfaces[interfaceName] = obj;
         public void SetDownloadListener(IDownloadListener listener) { }
         public void SetInitialScale(int scaleInPercent) { }

@@ -27,6 +27,16 @@ namespace AlarmPTZ.Tests
         }
 
         [Fact]
+        public void AnAlarmClearedBeforeThePageLoadsIsNotShown()
+        {
+            var main = Host.Start(Host.Cam(0, "Door"));
+            main.View(0).alarm(true, 1);
+            main.View(0).alarm(false, 2);
+            Host.Connect("home");
+            Assert.Null(main.View(0).Sent("javascript:alarm"));
+        }
+
+        [Fact]
         public void AWrongPasswordReachesThePageAs401()
         {
             using var camera = Host.Camera(out int port, password: "secret");

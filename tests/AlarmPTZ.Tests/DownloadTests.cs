@@ -43,6 +43,23 @@ namespace AlarmPTZ.Tests
         }
 
         [Fact]
+        public void APictureWithoutACameraIsScannedAndItsFailuresAreQuiet()
+        {
+            using var camera = Host.Camera(out int port);
+            var main = Host.Start();
+            var scans = new Receiver();
+            main.RegisterReceiver(scans, new IntentFilter(Constants.NOTIFICATION_BROADCAST_SCANCOMPLETED));
+
+            Download.DownloadPicture(main, "page.jpg", new System.Uri($"http://127.0.0.1:{port}/page"), "root", "admin", false, null, null, 0, 0);
+            Download.DownloadPicture(main, "denied.jpg", new System.Uri($"http://127.0.0.1:{port}/a.jpg"), "root", "wrong", false, null, null, 0, 0);
+            Download.DownloadPicture(main, "profile.jpg", new System.Uri($"http://127.0.0.1:{port}/a.jpg"), "root", "admin", false, null, null, 0, 0);
+            for (int i = 0; i < 100 && scans.Received.Count < 4; i++)
+                Thread.Sleep(50);
+            Assert.Contains(scans.Received, s => s.GetStringExtra(Constants.BROADCAST_MEDIA_PATH) == Download.ImageAlertDir + "profile.jpg"
+                && s.GetStringExtra(Constants.BROADCAST_MEDIA_DESC) == "profilMedia");
+        }
+
+        [Fact]
         public void AWrongLoginReachesThePage()
         {
             using var camera = Host.Camera(out int port, password: "secret");

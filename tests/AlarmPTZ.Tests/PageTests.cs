@@ -24,6 +24,13 @@ namespace AlarmPTZ.Tests
             public override void Proceed() => Proceeded = true;
         }
 
+        class ConfirmResult : JsResult
+        {
+            public bool Cancelled;
+            public ConfirmResult() : base(IntPtr.Zero, JniHandleOwnership.DoNotTransfer) { }
+            public override void Cancel() => Cancelled = true;
+        }
+
         static (int, int, int, int, ViewStates) Bounds(View view) => (view.Left, view.Top, view.Width, view.Height, view.Visibility);
 
         static MotionEvent Touch(long time, MotionEventActions action, params float[] xy) =>
@@ -70,9 +77,10 @@ namespace AlarmPTZ.Tests
         {
             var main = Host.Start(Host.Cam(0, "Door", "127.0.0.1:8080"));
             var view = main.View(0);
+            Host.Connect("home");
 
             var response = view.WebViewClient.ShouldInterceptRequest(view, new PageRequest { Method = "OPTIONS" });
-            Assert.Equal((200, "127.0.0.1"), (response.StatusCode, response.ResponseHeaders["Access-Control-Allow-Origin"]));
+            Assert.Equal((200, "http://127.0.0.1:8080"), (response.StatusCode, response.ResponseHeaders["Access-Control-Allow-Origin"]));
             Assert.Null(view.WebViewClient.ShouldInterceptRequest(view, new PageRequest { Method = "GET" }));
             view.cam.camera = "GraphToWeb";
             Assert.Null(view.WebViewClient.ShouldInterceptRequest(view, new PageRequest { Method = "OPTIONS" }));
@@ -93,6 +101,11 @@ namespace AlarmPTZ.Tests
             view.WebViewClient.OnReceivedSslError(view, handler, new SslError(3, null, "https://cam.lan/"));
             Application.Dialogs.Single().Press(DialogButtonType.Positive);
             Assert.True(handler.Proceeded);
+
+            var confirm = new ConfirmResult();
+            view.WebChromeClient.OnJsConfirm(view, view.baseUrl, "Reboot?", confirm);
+            Application.Dialogs.Single().Cancel();
+            Assert.True(confirm.Cancelled);
         }
 
         [Fact]

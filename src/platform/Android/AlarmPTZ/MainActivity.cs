@@ -122,6 +122,15 @@ namespace AlarmPTZ
                 activity.maximized()?.Zoom((int)(detector.ScaleFactor * 100));
                 return true;
             }
+
+            public bool OnScaleBegin(ScaleGestureDetector detector)
+            {
+                return true;
+            }
+
+            public void OnScaleEnd(ScaleGestureDetector detector)
+            {
+            }
         }
     }
 }

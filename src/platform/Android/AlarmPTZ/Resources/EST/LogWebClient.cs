@@ -37,6 +37,9 @@ namespace AlarmPTZ
             alert.SetButton2("CANCEL", (s, ev) => {
                 result.Cancel();
             });
+            alert.CancelEvent += (s, ev) => {
+                result.Cancel();
+            };
             alert.Show();
             return true;
         }

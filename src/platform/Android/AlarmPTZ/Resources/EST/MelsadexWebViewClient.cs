@@ -68,7 +68,7 @@ namespace AlarmPTZ
             MelsadexWebView view2 = (MelsadexWebView)view;
             if (!view2.isGraphToWeb() && request.Method.Equals("OPTIONS", StringComparison.OrdinalIgnoreCase))
             {
-                string sAddr = view2.cam.localIP.Split(':')[0];
+                string sAddr = view2.baseUrl;
                 string date = DateTime.Now.ToString("ddd, dd MMM yyy HH:mm:ss GMT");
                 Dictionary<string, string> dictionary = new Dictionary<string, string> {
                         { "Connection", "close" },
