@@ -50,15 +50,15 @@ namespace AlarmPTZ
              // uses-permission android:name="android.permission.WRITE_EXTERNAL_STORAGE" />
              // file:///storage/emulated/0/DCIM/AlarmZsnapshot/.jpg
 
-                Java.IO.File DCIMDir = Environment.GetExternalStoragePublicDirectory(Environment.DirectoryPictures);
+                Java.IO.File picturesDir = Environment.GetExternalStoragePublicDirectory(Environment.DirectoryPictures);
                 string cardRet = Environment.ExternalStorageState;
-                ActivityVerification.LogDebug("InitDirectory :", DCIMDir.Path + "-->" + cardRet);
-                if (!DCIMDir.Exists())
-                    DCIMDir.Mkdir();
+                ActivityVerification.LogDebug("InitDirectory :", picturesDir.Path + "-->" + cardRet);
+                if (!picturesDir.Exists())
+                    picturesDir.Mkdir();
                 cardRet = Environment.ExternalStorageState;
-                if (DCIMDir.Exists())
+                if (picturesDir.Exists())
                 {
-                    Java.IO.File alarmzdir = new Java.IO.File(DCIMDir, subdir);
+                    Java.IO.File alarmzdir = new Java.IO.File(picturesDir, subdir);
                     if (!alarmzdir.Exists())
                     {
                         alarmzdir.SetReadable(true);
@@ -76,7 +76,7 @@ namespace AlarmPTZ
                         context.StartActivity(cardsetting);
 
                     }
-                    ActivityVerification.LogDebug("InitDirectory :", DCIMDir.Path + "-->" + cardRet);
+                    ActivityVerification.LogDebug("InitDirectory :", picturesDir.Path + "-->" + cardRet);
                     root = "";
                 }
             }
@@ -307,7 +307,7 @@ namespace AlarmPTZ
             string name { get; set; }
             string uuid { get; }
 
-            void errorReport(string v1, int v2);
+            void errorReport(string message, int code);
             string getDescription(int alarm, bool v);
             int getTheme(int alarm);
 

@@ -39,7 +39,7 @@ namespace AlarmPTZ
         private bool bConnected = false;
         private bool bPageLoaded = false;
         private bool bAlarmState;
-        private int bAlarmCount;
+        private int alarmCount;
         private MelsadexWebViewClient webClient;
         private bool bTouchParent = true;
 
@@ -120,10 +120,10 @@ namespace AlarmPTZ
                 var ip = cam.localIP;
             }
 
-            var result1 = "html/ptz.html";
-            if (result1.StartsWith("/"))
+            var page = "html/ptz.html";
+            if (page.StartsWith("/"))
             {
-                LoadUrl(getUrl(true) + result1);
+                LoadUrl(getUrl(true) + page);
             }
             else
             {
@@ -138,13 +138,13 @@ namespace AlarmPTZ
                         // Loading html from assets
                         Android.Content.Res.AssetManager assets = Android.App.Application.Context.Assets;
 
-                        using (StreamReader sr = new StreamReader(assets.Open(result1)))
+                        using (StreamReader sr = new StreamReader(assets.Open(page)))
                         {
-                            result1 = sr.ReadToEnd();
+                            page = sr.ReadToEnd();
                         }
 
                         // Load html using data
-                        this.LoadDataWithBaseURL(getUrl(false), result1, null, null, null);
+                        this.LoadDataWithBaseURL(getUrl(false), page, null, null, null);
                     }
                     catch (System.Exception)
                     {
@@ -174,7 +174,7 @@ namespace AlarmPTZ
             }
         }
 
-        internal void doubleTab(bool bSelected)
+        internal void doubleTap(bool bSelected)
         {
             if (bSelected)
             {
@@ -246,7 +246,7 @@ namespace AlarmPTZ
             else
             {
                 bAlarmState = bAlarm;
-                bAlarmCount = count;
+                alarmCount = count;
             }
 
         }
@@ -263,14 +263,14 @@ namespace AlarmPTZ
             this.LoadUrl(setlink);
         }
 
-        internal bool isInside(float getX, float getY)
+        internal bool isInside(float x, float y)
         {
             int[] myLocation = new int[2];
             GetLocationOnScreen(myLocation);
-            getX -= myLocation[0] - Left;
-            getY -= myLocation[1] - Top;
+            x -= myLocation[0] - Left;
+            y -= myLocation[1] - Top;
 
-            if (getX > Left && getX < Right && getY > Top && getY < Bottom)
+            if (x > Left && x < Right && y > Top && y < Bottom)
                 return true;
 
             return false;
@@ -290,7 +290,7 @@ namespace AlarmPTZ
             this.FreeMemory();
         }
 
-        internal bool isMaximazed(UUID uuid)
+        internal bool isMaximized(UUID uuid)
         {
             return cam.uuid.Equals(uuid);
         }
@@ -433,7 +433,7 @@ namespace AlarmPTZ
             }
             if(bAlarmState)
             {
-                alarm(bAlarmState, bAlarmCount);
+                alarm(bAlarmState, alarmCount);
             }
         }
 

@@ -26,7 +26,7 @@ namespace AlarmPTZ
         public static Request GetNewInstance(Context context, bool bService, IOSignal cam, bool bLocal, bool bCheck)
         {
             var state = MyJavascriptRefreshInterface.getcookievalue(cam.getUrl(bLocal, false), MyJavascriptRefreshInterface.cookieAlarmState);
-            if (bCheck && state != MyJavascriptRefreshInterface.toogleAlarmOn)
+            if (bCheck && state != MyJavascriptRefreshInterface.toggleAlarmOn)
                 return null;
             return new Request { context = context, cam = cam, bLocal = bLocal };
         }

@@ -27,9 +27,9 @@ namespace AlarmPTZ
 
         public override bool OnJsConfirm(WebView view, string url, string message, JsResult result)
         {
-            MelsadexWebView view2 = (MelsadexWebView)view;
+            MelsadexWebView cameraView = (MelsadexWebView)view;
             Android.App.AlertDialog alert = new Android.App.AlertDialog.Builder(view.Context).Create();
-            alert.SetTitle(view2.name);
+            alert.SetTitle(cameraView.name);
             alert.SetMessage(message);
             alert.SetButton("OK", (s, ev) => {
                 result.Confirm();

@@ -31,7 +31,7 @@ namespace AlarmPTZ
 
         public override void OnPageFinished(Android.Webkit.WebView view, string url)
         {
-            MelsadexWebView view2 = (MelsadexWebView)view;
+            MelsadexWebView cameraView = (MelsadexWebView)view;
             base.OnPageFinished(view, url);
 
             Contheight = view.Height;
@@ -43,7 +43,7 @@ namespace AlarmPTZ
             string command = "javascript:updateDensity('" + MainActivity.density + "')";
             view.LoadUrl(command);
             checkPassword(view);
-            view2.pageFinished();
+            cameraView.pageFinished();
         }
 
         private void checkPassword(Android.Webkit.WebView view)
@@ -65,10 +65,10 @@ namespace AlarmPTZ
 
         public override Android.Webkit.WebResourceResponse ShouldInterceptRequest(Android.Webkit.WebView view, Android.Webkit.IWebResourceRequest request)
         {
-            MelsadexWebView view2 = (MelsadexWebView)view;
-            if (!view2.isGraphToWeb() && request.Method.Equals("OPTIONS", StringComparison.OrdinalIgnoreCase))
+            MelsadexWebView cameraView = (MelsadexWebView)view;
+            if (!cameraView.isGraphToWeb() && request.Method.Equals("OPTIONS", StringComparison.OrdinalIgnoreCase))
             {
-                string sAddr = view2.baseUrl;
+                string sAddr = cameraView.baseUrl;
                 string date = DateTime.Now.ToString("ddd, dd MMM yyy HH:mm:ss GMT");
                 Dictionary<string, string> dictionary = new Dictionary<string, string> {
                         { "Connection", "close" },
@@ -99,17 +99,17 @@ namespace AlarmPTZ
             // Decode the cert.
             var certChain = new Java.Security.Cert.X509Certificate[] { cert };
 
-            byte[] c2 = null;
+            byte[] certBytes = null;
             
             using (var reader = new StreamReader(view.Context.Assets.Open("AlarmS.cer")))
             using (var memstream = new MemoryStream())
             {
                 reader.BaseStream.CopyTo(memstream);
-                c2 = memstream.ToArray();
+                certBytes = memstream.ToArray();
             }
 
-            var cert_bytes = new System.Security.Cryptography.X509Certificates.X509Certificate2(c2);
-            var c = cert_bytes.PrivateKey;
+            var x509Certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(certBytes);
+            var privateKey = x509Certificate.PrivateKey;
 
             request.Cancel();
 
@@ -117,8 +117,8 @@ namespace AlarmPTZ
 
         public override void OnReceivedHttpAuthRequest(Android.Webkit.WebView Wview, Android.Webkit.HttpAuthHandler handler, string host, string realm)
         {
-            MelsadexWebView view2 = (MelsadexWebView)Wview;
-            camParam cam = view2.cam;
+            MelsadexWebView cameraView = (MelsadexWebView)Wview;
+            camParam cam = cameraView.cam;
             Count++;
 
             if (cam.login == "" && cam.password == "")
@@ -132,14 +132,14 @@ namespace AlarmPTZ
 
                 return;
             }
-            string[] emailPass = Wview.GetHttpAuthUsernamePassword(host, realm);
+            string[] credentials = Wview.GetHttpAuthUsernamePassword(host, realm);
 
             if (bRemember || Count < 3)
             {
-                if (emailPass != null && emailPass[0] == cam.login && emailPass[1] == cam.password)
+                if (credentials != null && credentials[0] == cam.login && credentials[1] == cam.password)
                 {
                     ActivityVerification.LogDebug("OnReceivedHttpAuthRequest", "essai " + Count);
-                    handler.Proceed(emailPass[0], emailPass[1]);
+                    handler.Proceed(credentials[0], credentials[1]);
                     return;
                 }
             }
@@ -218,7 +218,7 @@ namespace AlarmPTZ
 
         public override void OnReceivedError(Android.Webkit.WebView view, Android.Webkit.ClientError errorCode, string description, string failingUrl)
         {
-            MelsadexWebView _wView = (MelsadexWebView)view;
+            MelsadexWebView cameraView = (MelsadexWebView)view;
             view.StopLoading();
             if (view.CanGoBack())
             {
@@ -230,7 +230,7 @@ namespace AlarmPTZ
                 html = sr.ReadToEnd();
             }
 
-            view.LoadDataWithBaseURL(_wView.baseUrl, html, null, null, null);
+            view.LoadDataWithBaseURL(cameraView.baseUrl, html, null, null, null);
             base.OnReceivedError(view, errorCode, description, failingUrl);
         }
 

@@ -18,18 +18,18 @@ namespace AlarmPTZ
     {
 
         MainActivity UIactivity;
-        MelsadexWebView ActivityWebclient;
-        public MyJavascriptCredentialsInterface(MainActivity activity, MelsadexWebView webclient)
+        MelsadexWebView CameraView;
+        public MyJavascriptCredentialsInterface(MainActivity activity, MelsadexWebView cameraView)
         {
             UIactivity = activity;
-            ActivityWebclient = webclient;
+            CameraView = cameraView;
         }
 
         public void Run()
         {
             UIactivity.RunOnUiThread(() =>
             {
-                ActivityWebclient.Authorize(UIactivity);
+                CameraView.Authorize(UIactivity);
             });
         }
     }

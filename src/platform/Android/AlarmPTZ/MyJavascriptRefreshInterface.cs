@@ -19,16 +19,16 @@ namespace AlarmPTZ
 
     {
         public static string cookieAlarmState = "bAlarmState";
-        public static string toogleAlarmOn = "On";
+        public static string toggleAlarmOn = "On";
         public static string toggleAlarmOff = "Off";
         public static string cookieRotate = "rotate";
         
         MainActivity UIactivity;
-        MelsadexWebView ActivityWebclient;
+        MelsadexWebView CameraView;
         
-        public MyJavascriptRefreshInterface(MainActivity activity, MelsadexWebView webclient)
+        public MyJavascriptRefreshInterface(MainActivity activity, MelsadexWebView cameraView)
         {
-            ActivityWebclient = webclient;
+            CameraView = cameraView;
             UIactivity = activity;
         }
 
@@ -55,7 +55,7 @@ namespace AlarmPTZ
         {
             UIactivity.RunOnUiThread(() =>
             {
-                ActivityWebclient.Refresh(UIactivity);
+                CameraView.Refresh(UIactivity);
             });
         }
 
@@ -64,18 +64,18 @@ namespace AlarmPTZ
         [Export("MenuString")]
         public string MenuString()
         {
-            JSONArray jsonString = new JSONArray();
-            jsonString.Put(cookieAlarmState);
-            jsonString.Put(toogleAlarmOn);
-            jsonString.Put(toggleAlarmOff);
-            return jsonString.ToString();
+            JSONArray menu = new JSONArray();
+            menu.Put(cookieAlarmState);
+            menu.Put(toggleAlarmOn);
+            menu.Put(toggleAlarmOff);
+            return menu.ToString();
         }
 
         [Android.Webkit.JavascriptInterface]
         [Export("GetCamName")]
         public string GetCamName()
         {
-            return   ActivityWebclient.cam.name ;
+            return   CameraView.cam.name ;
         }
 
         [Android.Webkit.JavascriptInterface]
@@ -84,7 +84,7 @@ namespace AlarmPTZ
         {
             UIactivity.RunOnUiThread(() =>
             {
-                ActivityWebclient.startAlarmRequest(false);
+                CameraView.startAlarmRequest(false);
             });
         }
 
@@ -94,7 +94,7 @@ namespace AlarmPTZ
         {
             UIactivity.RunOnUiThread(() =>
             {
-                ActivityWebclient.stopAlarmRequest();
+                CameraView.stopAlarmRequest();
             });
         }
 
@@ -104,7 +104,7 @@ namespace AlarmPTZ
         {
             UIactivity.RunOnUiThread(() =>
             {
-                UIactivity.Maximize(ActivityWebclient);
+                UIactivity.Maximize(CameraView);
             });
         }
 
@@ -119,7 +119,7 @@ namespace AlarmPTZ
         [Export("isGraphwebApp")]
         public bool isGraphwebApp()
         {
-            return ActivityWebclient.isGraphToWeb();
+            return CameraView.isGraphToWeb();
         }
 
         [Android.Webkit.JavascriptInterface]
@@ -128,7 +128,7 @@ namespace AlarmPTZ
         {
             UIactivity.RunOnUiThread(() =>
             {
-                UIactivity.Restore(ActivityWebclient);
+                UIactivity.Restore(CameraView);
             });
         }
 
@@ -138,7 +138,7 @@ namespace AlarmPTZ
         {
             UIactivity.RunOnUiThread(() =>
             {
-                ActivityWebclient.Refresh(UIactivity);
+                CameraView.Refresh(UIactivity);
             });
         }
 
@@ -148,7 +148,7 @@ namespace AlarmPTZ
         {
             UIactivity.RunOnUiThread(() =>
             {
-                ActivityWebclient.DownloadStart(url, rotation);
+                CameraView.DownloadStart(url, rotation);
             });
         }
 
@@ -158,7 +158,7 @@ namespace AlarmPTZ
         {
             UIactivity.RunOnUiThread(() =>
             {
-                ActivityWebclient.setHeight(height);
+                CameraView.setHeight(height);
             });
         }
     }

@@ -41,7 +41,7 @@ namespace AlarmPTZ
                         AddView(myMelsadexWebView);
                     }
 
-                    if (myMelsadexWebView.isMaximazed(uuidMaximize))
+                    if (myMelsadexWebView.isMaximized(uuidMaximize))
                     {
                         fullScreenMelsadexWebView = myMelsadexWebView;
                         fullScreenMelsadexWebView.toggleTouchEvent(bFullScreen);
@@ -82,7 +82,7 @@ namespace AlarmPTZ
             base.OnSizeChanged(w, h, oldw, oldh);
         }
 
-        internal void Restore(MelsadexWebView activityWebclient)
+        internal void Restore(MelsadexWebView cameraView)
         {
             for (int i = 0; i < ChildCount; i++)
             {
@@ -100,34 +100,34 @@ namespace AlarmPTZ
 
         }
 
-        internal void Maximize(MelsadexWebView activityWebclient, bool bFullScreenState)
+        internal void Maximize(MelsadexWebView cameraView, bool bFullScreenState)
         {
             for (int i = 0; i < ChildCount; i++)
             {
 
                 var v = (MelsadexWebView)GetChildAt(i);
 
-                if (v != activityWebclient)
+                if (v != cameraView)
                 {
                     v.Visibility = ViewStates.Gone;
                 }
                 v.FreeMemory();
             }
-            if (fullScreenMelsadexWebView != activityWebclient)
+            if (fullScreenMelsadexWebView != cameraView)
             {
-                oldLayout = activityWebclient.LayoutParameters;
-                fullScreenMelsadexWebView = activityWebclient;
+                oldLayout = cameraView.LayoutParameters;
+                fullScreenMelsadexWebView = cameraView;
                 fullScreenMelsadexWebView.LayoutParameters = fullLayout;
-                activityWebclient.toggleTouchEvent(bFullScreenState);
+                cameraView.toggleTouchEvent(bFullScreenState);
             }
-            activityWebclient.errorReport("Maximize", 150);
+            cameraView.errorReport("Maximize", 150);
         }
 
         public void MaximizeDoubleTap(MotionEvent e, bool bSelected)
         {
             if (fullScreenMelsadexWebView != null)
             {
-                fullScreenMelsadexWebView.doubleTab(bSelected);
+                fullScreenMelsadexWebView.doubleTap(bSelected);
                 return;
             };
             for (int i = 0; i < ChildCount; i++)
@@ -135,7 +135,7 @@ namespace AlarmPTZ
                 var v = (MelsadexWebView)GetChildAt(i);
                 if (v.isInside(e.GetX(), e.GetY()))
                 {
-                    v.doubleTab(bSelected);
+                    v.doubleTap(bSelected);
                     return;
                 }
             }
