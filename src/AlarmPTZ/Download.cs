@@ -153,8 +153,6 @@ namespace AlarmPTZ
                     cursor.MoveToFirst();
                     var dataIndex = cursor.GetColumnIndex(projection[0]);
                     string dataFile = cursor.GetString(dataIndex);
-                    var orientationIndex = cursor.GetColumnIndex(projection[1]);
-                    var roatation = cursor.GetInt(orientationIndex);
                     cursor.Close();
 
                     MediaScannerClient scanner = new MediaScannerClient(context, dataFile, io?.uuid, description, theme);
@@ -272,7 +270,6 @@ namespace AlarmPTZ
 
         public static bool SetExifAttribute(ExifInterface imgExif, int rotation, string tagmake, string description, int color)
         {
-            var value = imgExif.GetAttribute(ExifInterface.TagDatetime);
             imgExif.SetAttribute(ExifInterface.TagMake, tagmake);
             var angle = getExifRotation(rotation);
             imgExif.SetAttribute(ExifInterface.TagOrientation, $"{(int)angle}");

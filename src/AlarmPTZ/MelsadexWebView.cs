@@ -87,7 +87,7 @@ namespace AlarmPTZ
             this.Settings.JavaScriptEnabled = true;
             this.Settings.DomStorageEnabled = true;
             this.Settings.AllowFileAccess = true;
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 16)
+            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.JellyBean)
             {
                 this.Settings.AllowFileAccessFromFileURLs = false;
                 this.Settings.AllowUniversalAccessFromFileURLs = false;
@@ -100,7 +100,7 @@ namespace AlarmPTZ
             // Add this WebView to the registered list of available handlers that can act on ACTION_DOWNLOAD intents.
             this.SetDownloadListener(this);
 
-            if ((int)Android.OS.Build.VERSION.SdkInt >= (int)BuildVersionCodes.Lollipop)
+            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
             {
                 this.Settings.MixedContentMode = MixedContentHandling.AlwaysAllow;
             }
@@ -110,15 +110,6 @@ namespace AlarmPTZ
         {
             webClient.bRemember = false;
             Settings.UserAgentString = $"android :{cam.name}";
-
-            if (!bLocal)
-            {
-                var ip = cam.worldIP;
-            }
-            else
-            {
-                var ip = cam.localIP;
-            }
 
             var page = "html/ptz.html";
             if (page.StartsWith("/"))
@@ -385,7 +376,7 @@ namespace AlarmPTZ
         public void DownloadStart(string url, int rotation)
         {
             var target = "android.permission.WRITE_EXTERNAL_STORAGE";
-            if ((int)Android.OS.Build.VERSION.SdkInt >= (int)BuildVersionCodes.M)
+            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.M)
             {
                 if (Context.CheckSelfPermission(target) != Android.Content.PM.Permission.Granted)
                 {
@@ -469,7 +460,7 @@ namespace AlarmPTZ
             GradientDrawable drawable = new GradientDrawable();
             drawable.SetColor(Color.White);
             drawable.SetStroke(1, color);
-            if ((int)Android.OS.Build.VERSION.SdkInt < 16)
+            if (Android.OS.Build.VERSION.SdkInt < BuildVersionCodes.JellyBean)
             {
                 SetBackgroundDrawable(drawable);
             }

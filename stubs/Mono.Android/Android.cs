@@ -63,7 +63,7 @@ namespace Android.Graphics.Drawables
 
 namespace Android.OS
 {
-    public enum BuildVersionCodes { Lollipop = 21, M = 23 }
+    public enum BuildVersionCodes { JellyBean = 16, Lollipop = 21, M = 23 }
 
     public static class Build
     {

@@ -255,7 +255,6 @@ namespace Android.Database
         bool MoveToFirst();
         int GetColumnIndex(string columnName);
         string GetString(int columnIndex);
-        int GetInt(int columnIndex);
         void Close();
     }
 }

@@ -15,9 +15,9 @@ namespace Android.Media
     // The attributes live in an APP1 "Exif" segment: a little-endian TIFF header and one IFD, written right after the JPEG's start.
     public class ExifInterface : Java.Lang.Object
     {
-        public const string TagDatetime = "DateTime", TagMake = "Make", TagOrientation = "Orientation";
+        public const string TagMake = "Make", TagOrientation = "Orientation";
         const ushort orientation = 0x0112;
-        static readonly Dictionary<string, ushort> tags = new() { [TagMake] = 0x010F, [TagOrientation] = orientation, [TagDatetime] = 0x0132 };
+        static readonly Dictionary<string, ushort> tags = new() { [TagMake] = 0x010F, [TagOrientation] = orientation };
         readonly string path;
         readonly SortedDictionary<ushort, string> attributes = new();
 

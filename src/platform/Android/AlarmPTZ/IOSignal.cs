@@ -55,7 +55,6 @@ namespace AlarmPTZ
         {
             var sharedPreference = applicationContext.GetSharedPreferences("Camera", FileCreationMode.Private);
 
-            int nb = GetNumberOfCamera(applicationContext);
             IOSignal currentIoSignal = IOSignal.Create(applicationContext, itemSelected);
             for (int i = target; i < itemSelected; i++)
             {

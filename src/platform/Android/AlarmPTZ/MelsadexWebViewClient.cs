@@ -37,8 +37,6 @@ namespace AlarmPTZ
             Contheight = view.Height;
             Docheight = view.ContentHeight;
 
-            string debug = " " + Contheight + " " + Docheight;
-
             ActivityVerification.LogDebug("PageFinished :", url);
             string command = "javascript:updateDensity('" + MainActivity.density + "')";
             view.LoadUrl(command);
@@ -190,7 +188,7 @@ namespace AlarmPTZ
                 }
                 handler.Proceed(cam.login, cam.password);
                 Count = 0;
-            }).SetNegativeButton("Cancel", (EventHandler<Android.Content.DialogClickEventArgs>)delegate {
+            }).SetNegativeButton("Cancel", delegate {
                 base.OnReceivedHttpAuthRequest(Wview, handler, host, realm);
             });
             Android.App.AlertDialog dialog = builder.Create();

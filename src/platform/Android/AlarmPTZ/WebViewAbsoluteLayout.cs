@@ -23,7 +23,6 @@ namespace AlarmPTZ
             MelsadexWebView myMelsadexWebView = null;
             fullScreenMelsadexWebView = null;
 
-            int count = ChildCount;
             int countChild = 0;
             for (int i = 0; i < NumberOfCamera; i++)
             {
@@ -54,7 +53,6 @@ namespace AlarmPTZ
             if (myMelsadexWebView != null)
                 myMelsadexWebView.ResumeTimers();
 
-            count = ChildCount;
             while (ChildCount > countChild)
             {
                 myMelsadexWebView = (MelsadexWebView)GetChildAt(countChild);
@@ -247,12 +245,12 @@ namespace AlarmPTZ
 
         internal bool sendMessage(Android.Content.Intent intent)
         {
-            var f = ((Java.Util.UUID)intent.GetSerializableExtra("ALARM"));
-            if (f == null) return false;
+            var uuid = (Java.Util.UUID)intent.GetSerializableExtra("ALARM");
+            if (uuid == null) return false;
             for (int i = 0; i < ChildCount; i++)
             {
                 var v = (MelsadexWebView)GetChildAt(i);
-                if (v.cam.uuid.Equals((Java.Util.UUID)intent.GetSerializableExtra("ALARM")))
+                if (v.cam.uuid.Equals(uuid))
                 {
                     var message = intent.GetStringExtra("MESSAGE");
                     if (intent.Action == "ALARM")
