@@ -36,7 +36,7 @@ namespace Android.Graphics
 
     public sealed class Bitmap : Java.Lang.Object { }
 
-    // Not reached by the app's jobs: no picture is shown in an ImageView.
+    // Not reached when the app runs: no picture is shown in an ImageView.
     public class BitmapFactory : Java.Lang.Object
     {
         public static Bitmap DecodeFile(string pathName, Options opts) => throw new NotSupportedException();

@@ -216,7 +216,7 @@ namespace Android.Content
             }
         }
 
-        // Not reached by the app's jobs: it saves its pictures as files and lets the scanner add them.
+        // Not reached when the app runs: it saves its pictures as files and lets the scanner add them.
         public Android.Net.Uri Insert(Android.Net.Uri url, ContentValues values) => throw new NotSupportedException();
         public Stream OpenOutputStream(Android.Net.Uri uri) => throw new NotSupportedException();
         public ParcelFileDescriptor OpenFileDescriptor(Android.Net.Uri uri, string mode) => throw new NotSupportedException();

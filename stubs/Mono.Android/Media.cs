@@ -30,7 +30,7 @@ namespace Android.Media
                 Read(jpeg, at + 10);
         }
 
-        // Not reached by the app's jobs: it saves its pictures as files.
+        // Not reached when the app runs: it saves its pictures as files.
         public ExifInterface(Java.IO.FileDescriptor fileDescriptor) => throw new NotSupportedException();
 
         public string GetAttribute(string tag) => attributes.GetValueOrDefault(tags[tag]);
